@@ -1,0 +1,19 @@
+namespace ZENBEVIK.Ingest.Services;
+
+using ZENBEVIK.Ingest.Models;
+
+public enum ArchiveProcessWindowMode
+{
+    Hidden,
+    Minimized
+}
+
+public enum BucketOperationKind
+{
+    None,
+    Copy,
+    Archive,
+    Export,
+    Hash,
+    Remove
+}
