@@ -453,8 +453,8 @@ namespace ZENBEVIK.Ingest.UI
 
                 bucket.Archive.PerFileArchive = true;
                 bucket.Archive.PerFileNameMode = includePrefix == MessageBoxResult.Yes
-                    ? PerFileArchiveNameMode.BucketAndFile
-                    : PerFileArchiveNameMode.FileOnly;
+                    ? PerFileArchiveNameMode.BucketAndFileName
+                    : PerFileArchiveNameMode.FileNameOnly;
                 SaveSettingsSafe();
                 RebuildTrayMenu();
             });
@@ -1109,21 +1109,21 @@ namespace ZENBEVIK.Ingest.UI
             var preferred = _archivers.FirstAvailableForType(bucket.Archive.ArchiveType);
             if (!_archivers.IsAvailable(bucket.Archive.Archiver))
             {
-                bucket.Archive.Archiver = preferred != ArchiveTool.Internal
+                bucket.Archive.Archiver = preferred != ArchiveTool.Undefined
                     ? preferred
                     : _archivers.FirstAvailable();
             }
 
             if (!_archivers.Get(bucket.Archive.Archiver).Supports(bucket.Archive.ArchiveType))
             {
-                if (preferred != ArchiveTool.Internal)
+                if (preferred != ArchiveTool.Undefined)
                 {
                     bucket.Archive.Archiver = preferred;
                 }
                 else
                 {
                     var fallbackType = _archivers.FirstSupportedType(bucket.Archive.Archiver);
-                    bucket.Archive.ArchiveType = fallbackType == ArchiveType.None ? ArchiveType.Zip : fallbackType;
+                    bucket.Archive.ArchiveType = fallbackType == ArchiveType.Undefined ? ArchiveType.Zip : fallbackType;
                 }
             }
 
