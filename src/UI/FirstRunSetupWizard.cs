@@ -74,6 +74,7 @@ namespace ZENBEVIK.Ingest.UI
             }
 
             created.IsVisible = true;
+            created.Normalize();
             bucket = created;
             return true;
         }
