@@ -100,6 +100,11 @@ namespace ZENBEVIK.Ingest.Services
             foreach (string child in Directory.GetDirectories(directory))
             {
                 string normalizedChild = NormalizePath(child);
+                if (preserved.Contains(normalizedChild))
+                {
+                    continue;
+                }
+
                 if (HasPreservedDescendant(normalizedChild, preserved))
                 {
                     ClearDirectoryContentsToRecycleBin(normalizedChild, preserved);

@@ -35,11 +35,15 @@ namespace ZENBEVIK.Ingest.Services
                     cancellationToken.ThrowIfCancellationRequested();
                     string extension = GetFileExtension(kind);
                     string target = replaceExtension ? Path.ChangeExtension(file, extension) : file + "." + extension;
-                    using (var stream = new StreamWriter(target, false, Encoding.UTF8))
+                    bool append = result.Contains(target);
+                    using (var stream = new StreamWriter(target, append, Encoding.UTF8))
                     {
                         stream.WriteLine(ComputeHash(file, kind) + "  " + Path.GetFileName(file));
                     }
-                    result.Add(target);
+                    if (!append)
+                    {
+                        result.Add(target);
+                    }
                     completed++;
                     Report(progress, startPercent, endPercent, completed, total);
                 }

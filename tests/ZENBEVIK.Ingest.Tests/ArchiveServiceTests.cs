@@ -67,8 +67,10 @@ namespace ZENBEVIK.Ingest.Tests
             }
         }
 
-        [Fact]
-        public async Task SevenZipSplitsBySizeIntoVolumes()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task SevenZipSplitsBySizeIntoVolumes(bool replaceHashExtension)
         {
             using (var folder = new TempDirectory())
             {
@@ -83,12 +85,20 @@ namespace ZENBEVIK.Ingest.Tests
                 bucket.Archive.SplitSizeMb = 1;
                 bucket.Archive.SuffixTemplate = string.Empty;
                 bucket.Archive.Hashes = new List<HashAlgorithmKind> { HashAlgorithmKind.Sha1 };
+                bucket.Archive.ReplaceHashExtension = replaceHashExtension;
 
                 ArchiveResult result = await new ArchiveService().ArchiveAsync(bucket, CatalogWithSevenZip(), null, CancellationToken.None);
 
                 Assert.Equal(new[] { "Box.7z.001", "Box.7z.002", "Box.7z.003" }, result.ArchiveFiles.Select(Path.GetFileName));
                 Assert.All(result.ArchiveFiles, volume => Assert.True(new FileInfo(volume).Length <= 1024 * 1024));
-                Assert.Equal(result.ArchiveFiles.Select(volume => volume + ".sha1"), result.HashFiles);
+                Assert.Equal(replaceHashExtension ? new[] { Path.Combine(folder.Path, "Box.7z.sha1") } : result.ArchiveFiles.Select(volume => volume + ".sha1"), result.HashFiles);
+                using (SHA1 sha1 = SHA1.Create())
+                {
+                    Assert.Equal(
+                        result.ArchiveFiles.Select(volume => BitConverter.ToString(sha1.ComputeHash(File.ReadAllBytes(volume))).Replace("-", string.Empty).ToLowerInvariant() + "  " + Path.GetFileName(volume)),
+                        result.HashFiles.SelectMany(File.ReadAllLines));
+                }
+
                 Assert.Contains("Everything is Ok", SevenZip("t " + result.ArchiveFiles[0]));
             }
         }

@@ -38,11 +38,12 @@ namespace ZENBEVIK.Ingest.Tests
                 bucket.Write("a.txt", "a");
                 bucket.Write(Path.Combine("out", "b.txt"), "b");
                 bucket.Write(Path.Combine("dir", "c.txt"), "c");
+                string kept = bucket.Write(Path.Combine("keep", "d.txt"), "d");
 
-                FileOperations.ClearDirectoryToRecycleBin(bucket.Path, new[] { archive, hash });
+                FileOperations.ClearDirectoryToRecycleBin(bucket.Path, new[] { archive, hash, Path.GetDirectoryName(kept) });
 
                 var left = Directory.GetFileSystemEntries(bucket.Path, "*", SearchOption.AllDirectories).OrderBy(p => p).ToArray();
-                Assert.Equal(new[] { archive, Path.Combine(bucket.Path, "out"), hash }.OrderBy(p => p), left);
+                Assert.Equal(new[] { archive, Path.Combine(bucket.Path, "out"), hash, Path.GetDirectoryName(kept), kept }.OrderBy(p => p), left);
             }
         }
     }
