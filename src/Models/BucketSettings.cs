@@ -12,7 +12,7 @@ public sealed class BucketSettings
         Id = Guid.NewGuid().ToString("N");
         Name = "ZENBEVIK-Ingest";
         Path = string.Empty;
-        IconPath = ResourceImageService.CreateStandardIconReference("poke.ico");
+        IconPath = ResourceImageService.CreateStandardIconReference(ResourceImageService.DefaultBucketIconName);
         IsVisible = false;
         Archive = ArchiveSettings.CreateDefault();
     }

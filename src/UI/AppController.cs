@@ -700,7 +700,7 @@ namespace ZENBEVIK.Ingest.UI
                 _folderPicker,
                 (width, height) => new ImagePickerWindow(
                     _settingsStore.BaseDirectory,
-                    ResourceImageService.CreateStandardIconReference("poke.ico"),
+                    ResourceImageService.CreateStandardIconReference(ResourceImageService.DefaultBucketIconName),
                     width,
                     height),
                 PromptIntOrDefault);
