@@ -52,9 +52,9 @@ namespace ZENBEVIK.Ingest.Services
                 return selected;
             }
 
-            string studyIcon = GetStandardIconNames().FirstOrDefault(name => string.Equals(name, DefaultBucketIconName, StringComparison.OrdinalIgnoreCase))
+            string defaultIcon = GetStandardIconNames().FirstOrDefault(name => string.Equals(name, DefaultBucketIconName, StringComparison.OrdinalIgnoreCase))
                 ?? GetStandardIconNames().FirstOrDefault();
-            return string.IsNullOrWhiteSpace(studyIcon) ? null : LoadStandardIcon(studyIcon, decodeSize);
+            return string.IsNullOrWhiteSpace(defaultIcon) ? null : LoadStandardIcon(defaultIcon, decodeSize);
         }
 
         public static ImageSource LoadOperationIcon(BucketOperationKind operation, int decodeSize)

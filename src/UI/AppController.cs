@@ -234,8 +234,8 @@ namespace ZENBEVIK.Ingest.UI
                 return;
             }
 
-            var sourceEntries = SafeFileScanner.GetEntries(bucket.Path).Any();
-            if (!sourceEntries
+            var hasSourceEntries = SafeFileScanner.GetEntries(bucket.Path).Any();
+            if (!hasSourceEntries
                 && !_dialogs.Confirm("Папка корзины пуста. Создать пустой архив?", MessageBoxImage.Warning))
             {
                 return;
@@ -1068,13 +1068,13 @@ namespace ZENBEVIK.Ingest.UI
 
         private static string GetProgressNotificationKey(BucketOperationKind operation, int percent, string message)
         {
-            var bucketPercent = Math.Max(0, Math.Min(100, percent));
-            if (bucketPercent < 100)
+            var roundedPercent = Math.Max(0, Math.Min(100, percent));
+            if (roundedPercent < 100)
             {
-                bucketPercent = bucketPercent / 10 * 10;
+                roundedPercent = roundedPercent / 10 * 10;
             }
 
-            return operation.ToString() + "|" + (message ?? string.Empty) + "|" + bucketPercent.ToString();
+            return operation.ToString() + "|" + (message ?? string.Empty) + "|" + roundedPercent.ToString();
         }
 
         private static string GetOperationDisplayName(BucketOperationKind operation)
