@@ -587,7 +587,7 @@ namespace ZENBEVIK.Ingest.UI
             menu.DropDownItems.Add(replace);
             menu.DropDownItems.Add(new ToolStripSeparator());
 
-            foreach (HashAlgorithmKind hash in Enum.GetValues(typeof(HashAlgorithmKind)).Cast<HashAlgorithmKind>())
+            foreach (HashAlgorithmKind hash in Enum.GetValues(typeof(HashAlgorithmKind)))
             {
                 var item = _menuBuilder.CreateMenuItem(HashService.GetDisplayName(hash), (_, __) =>
                 {
@@ -799,8 +799,6 @@ namespace ZENBEVIK.Ingest.UI
 
         private bool SelectFolderPath(string title, string currentPath, out string selectedPath)
         {
-            selectedPath = string.Empty;
-
             if (!_folderPicker.TrySelectFolder(title, currentPath, out selectedPath))
             {
                 return false;
@@ -818,7 +816,6 @@ namespace ZENBEVIK.Ingest.UI
 
         private bool PromptInt(string prompt, int currentValue, out int value)
         {
-            value = currentValue;
             return _dialogs.PromptInt(prompt, currentValue, out value);
         }
 
